@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Forms;
+
+namespace Updater
+{
+    static class Program
+    {
+        /// <summary>
+        /// Must be set before an Installer is created, because its install folder is computed from
+        /// this path.
+        /// </summary>
+        public static string ExeFullPath;
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+        }
+    }
+}
