@@ -10,7 +10,8 @@ namespace Tests
 {
     public class FCprotocolTests
     {
-        static FCdriver Connect(int port) => new FCdriver(new TcpSocketSerialImpl(new TcpClient("127.0.0.1", port)));
+        static FCdriver Connect(int port) =>
+            new FCdriver(new TcpSocketSerialImpl(new TcpClient("127.0.0.1", port))) { TimeOut = TimeSpan.FromSeconds(1) };
 
         [Fact]
         public async Task F1_ReadsParameterWithAndWithoutStatusWord()

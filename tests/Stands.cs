@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
@@ -20,9 +21,18 @@ namespace Tests
         {
             var drive = new Drive.Drive();
             int port = FreePort();
-            Task.Run(() => drive.Serve(port));
-            Task.Delay(200).Wait();
+            drive.Start(port);
             return (drive, port);
         }
+
+        public static (Panel.Panel, int) Panel()
+        {
+            var panel = new Panel.Panel();
+            int port = FreePort();
+            panel.Start(port);
+            return (panel, port);
+        }
+
+        public static string Data(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "data", name);
     }
 }

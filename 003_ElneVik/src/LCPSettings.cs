@@ -77,7 +77,7 @@ namespace ElneVik
             // Bit 0 of reply byte 3 is the init flag. Bit 1 (SELVIRO1) is checked before bit 2 (SELVIRO3),
             // so if both are set the result is SELVIRO1.
             var state = new BitArray(new[] {result[3]});
-            State.InitState = state[0] ? InitState.InitSystem : InitState.InitCompleted;          
+            State.InitState = state[0] ? InitState.Undefined : InitState.Ok;          
             if (state[1])
             {
                 State.SELVIROType = FVCtype.SELVIRO1;

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 
 namespace Drive
 {
@@ -242,17 +242,20 @@ namespace Drive
             return crc;
         }
 
-        /// <summary>Serves every connection on 127.0.0.1:port until the process ends.</summary>
-        public void Serve(int port)
+        /// <summary>Listens on 127.0.0.1:port and serves every connection on threads of its own.</summary>
+        public void Start(int port)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Console.WriteLine($"Drive stand-in on 127.0.0.1:{port}, address {Address}");
-            while (true)
+            new Thread(() =>
             {
-                var client = listener.AcceptTcpClient();
-                Task.Run(() => Talk(client));
-            }
+                while (true)
+                {
+                    var client = listener.AcceptTcpClient();
+                    new Thread(() => Talk(client)) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
         }
 
         void Talk(TcpClient client)
@@ -283,7 +286,8 @@ namespace Drive
         {
             var drive = new Drive();
             if (args.Length > 1) drive.Address = byte.Parse(args[1]);
-            drive.Serve(args.Length > 0 ? int.Parse(args[0]) : 5020);
+            drive.Start(args.Length > 0 ? int.Parse(args[0]) : 5020);
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }

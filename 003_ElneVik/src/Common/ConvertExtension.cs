@@ -383,10 +383,10 @@ namespace ElneVik.Common
             // -100--1
             else
             {
-                // Example: "-100--1" splits into "", "100", "", "1". Index 2 is empty, so Max
-                // parses as 0 rather than -1.
+                // Example: "-100--1" splits into "", "100", "", "1", so Max is the negated index 3;
+                // "-50,8-50,7" splits into "", "50,8", "50,7", so Max is index 2.
                 min = ConvertExtension.ToDouble("-" + strRange[1]);
-                max = ConvertExtension.ToDouble(strRange[2]);
+                max = ConvertExtension.ToDouble(strRange.Length > 3 ? "-" + strRange[3] : strRange[2]);
                 type = RangeType.Select;
             }
 

@@ -5,7 +5,6 @@ using ElneVik.Common;
 using ElneVik.Models;
 using ElneVik.Service;
 using System.Text.RegularExpressions;
-using MD.Models;
 
 namespace ElneVik.Packet
 {

@@ -312,9 +312,8 @@ namespace ElneVik.Packet
 
                     byte clcBcc = wholePacketBcc;
 
-                    // These checks read fixed offsets 2–4 of the buffer, not offsets relative to
-                    // the frame start a.
-                    if (response[2] == 19 || response[2] == 20)
+                    // Type and special-message bytes are read relative to the frame start a.
+                    if (response[a + 2] == 19 || response[a + 2] == 20)
                     {
                         if (type == FVCtype.SELVIRO1)
                         {
@@ -322,7 +321,7 @@ namespace ElneVik.Packet
                         }
 
                         //---fix special message
-                        if (response[3] == 255 && response[4] == 2)
+                        if (response[a + 3] == 255 && response[a + 4] == 2)
                         {
                             byte[] fullResponse = new byte[fieldCount];
 
