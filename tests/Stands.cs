@@ -33,6 +33,30 @@ namespace Tests
             return (panel, port);
         }
 
+        /// <summary>A drive behind a pty that socat joins to it; dispose to stop socat.</summary>
+        public static SerialDrive Serial() => new SerialDrive();
+
+        public class SerialDrive : System.IDisposable
+        {
+            public readonly global::Drive.Drive Drive;
+            public readonly string Tty = "/tmp/ttyTEST" + FreePort();
+            private readonly System.Diagnostics.Process _socat;
+
+            public SerialDrive()
+            {
+                int port;
+                (Drive, port) = Stands.Drive();
+                _socat = System.Diagnostics.Process.Start("socat", $"pty,raw,echo=0,link={Tty} tcp:127.0.0.1:{port}");
+                for (int i = 0; i < 50 && !System.IO.File.Exists(Tty); i++) System.Threading.Thread.Sleep(50);
+            }
+
+            public void Dispose()
+            {
+                _socat.Kill();
+                _socat.WaitForExit();
+            }
+        }
+
         public static string Data(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "data", name);
     }
 }

@@ -11,7 +11,7 @@ using System.IO.Ports;
 using System.Windows.Forms;
 using Configurator.Communications;
 
-namespace Configurator
+namespace DataFeeder
 {
     /// <summary>
     /// Wraps one serial connection and moves parameter values between XML item elements and the

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Xml;
 using Configurator.Annotations;
 using DataFeeder;
-using DataFeeder.ParamFeeders;
+using static DataFeeder.DataFeeder;
 using ElneVik;
 
 namespace Configurator

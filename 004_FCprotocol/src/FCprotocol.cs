@@ -148,7 +148,6 @@ namespace FCprotocol
                 var cts = new CancellationTokenSource(TimeOut);
                 CancellationToken token = cts.Token;
                 port.ReadTimeout = (int)TimeOut.TotalMilliseconds;
-                port.DiscardInBuffer();
                 while (!token.IsCancellationRequested)
                 {
                     try
@@ -202,6 +201,8 @@ namespace FCprotocol
             }
             var dataA = BuildData_ParameterValueBlock(index, paramNumber, isText ? ParameterCommandMasterToSlave.ReadText : ParameterCommandMasterToSlave.ReadParameterValue);
             var telegram = BuldTelegram(deviceAddress, dataA);
+            // Stale input is dropped before the request goes out, so a fast reply is not lost.
+            port.DiscardInBuffer();
             port.Write(telegram, 0, telegram.Length);
             Console.ForegroundColor = ConsoleColor.White;
             Console.WriteLine($"Request {paramNumber}");
@@ -261,6 +262,8 @@ namespace FCprotocol
             }
             var dataA = BuildData_ParameterValueBlock(index, paramNumber, isText ? ParameterCommandMasterToSlave.ReadText : ParameterCommandMasterToSlave.ReadParameterValue);
             var telegram = BuldTelegram(deviceAddress, dataA);
+            // Stale input is dropped before the request goes out, so a fast reply is not lost.
+            port.DiscardInBuffer();
             port.Write(telegram, 0, telegram.Length);
             Console.ForegroundColor = ConsoleColor.White;
             Console.WriteLine($"Request {paramNumber}");
@@ -329,6 +332,8 @@ namespace FCprotocol
                 block = BuildData_ParameterValueBlock(index, paramNumber, ParameterCommandMasterToSlave.WriteParameterValue_RAM_And_EEPROM_word, value);
             }
             var telegram = BuldTelegram(deviceAddress, block);
+            // Stale input is dropped before the request goes out, so a fast reply is not lost.
+            port.DiscardInBuffer();
             port.Write(telegram, 0, telegram.Length);
             Console.ForegroundColor = ConsoleColor.White;
             Console.WriteLine($"Request {paramNumber}");
@@ -387,6 +392,8 @@ namespace FCprotocol
             commandWordByte.AddRange(BitConverter.GetBytes(frequency).Reverse());
             var block = BuildData_CommandBlock(commandWordByte.ToArray());
             var telegram = BuldTelegram(deviceAddress, block);
+            // Stale input is dropped before the request goes out, so a fast reply is not lost.
+            port.DiscardInBuffer();
             port.Write(telegram, 0, telegram.Length);
 
             var buffer = await Read();

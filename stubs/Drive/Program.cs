@@ -216,6 +216,9 @@ namespace Drive
                 }
                 else if (f[1] == 0x10)
                 {
+                    // every register is checked before any is written
+                    for (int i = 0; i < count; i++)
+                        if (start + i != 9 && start + i != 2810 && start + i != 2811) Find(start + i, out _, out _);
                     for (int i = 0; i < count; i++) WriteRegister(start + i, (ushort)(f[7 + 2 * i] << 8 | f[8 + 2 * i]));
                     reply.AddRange(f.Skip(2).Take(4));
                 }

@@ -1,0 +1,9 @@
+namespace Configurator
+{
+    /// <summary>
+    /// Устройство проекта
+    /// </summary>
+    public interface IDevice
+    {
+    }
+}

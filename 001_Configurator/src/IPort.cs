@@ -1,0 +1,9 @@
+namespace Configurator
+{
+    /// <summary>
+    /// Настройки последовательного порта
+    /// </summary>
+    public interface IPort
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Configurator
+{
+    /// <summary>
+    /// Окно устройства
+    /// </summary>
+    public interface IView
+    {
+        void Close();
+    }
+}
