@@ -16,6 +16,10 @@ namespace Updater
         [STAThread]
         static void Main(string[] args)
         {
+            ExeFullPath = args[0];
+            IContainer container = new Installer();
+            container.Install(args[1]);
+            container.Exit();
         }
     }
 }
