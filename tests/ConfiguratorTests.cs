@@ -125,7 +125,7 @@ namespace Tests
                 var feeder = device.OpenFeeder();
                 var items = Items();
                 var progress = new List<int>();
-                Assert.True(feeder.ReadXmlData(items, new Progress(progress), true, CancellationToken.None));
+                Assert.True(feeder.ReadXmlData(items, new Stands.ListProgress(progress), true, CancellationToken.None));
                 Assert.True(feeder.ReadXmlData(items, CancellationToken.None, false));
                 string[] Read(string number) => new[] { Item(items, number).GetAttribute("read"), Item(items, number).GetAttribute("read1") };
                 Assert.Equal(new[] { "1", "1" }, Read("0-10"));
@@ -302,11 +302,5 @@ namespace Tests
             Assert.Equal("int16", Feeder.GetItemAttribute(Item(items, "3-15"), "type"));
         }
 
-        class Progress : IProgress<int>
-        {
-            private readonly List<int> _list;
-            public Progress(List<int> list) { _list = list; }
-            public void Report(int value) => _list.Add(value);
-        }
     }
 }

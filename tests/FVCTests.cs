@@ -81,7 +81,7 @@ namespace Tests
         {
             var (fvc, _, errors) = await Started();
             var progress = new List<int>();
-            var sets = await fvc.ReadParams(CancellationToken.None, new SyncProgress(progress));
+            var sets = await fvc.ReadParams(CancellationToken.None, new Stands.ListProgress(progress));
             Assert.Equal(("7.50", "11.00"), (Value(sets[0], "1-20"), Value(sets[1], "1-20")));
             Assert.Equal(("-20", "10"), (Value(sets[0], "3-15"), Value(sets[1], "3-15")));
             Assert.Equal(("1", "1"), (Value(sets[0], "0-10"), Value(sets[1], "0-10")));
@@ -128,11 +128,5 @@ namespace Tests
             Assert.Empty(errors);
         }
 
-        class SyncProgress : IProgress<int>
-        {
-            private readonly List<int> _list;
-            public SyncProgress(List<int> list) { _list = list; }
-            public void Report(int value) => _list.Add(value);
-        }
     }
 }

@@ -57,6 +57,14 @@ namespace Tests
             }
         }
 
+        /// <summary>Records what is reported, on the reporting thread.</summary>
+        public class ListProgress : System.IProgress<int>
+        {
+            private readonly System.Collections.Generic.List<int> _list;
+            public ListProgress(System.Collections.Generic.List<int> list) { _list = list; }
+            public void Report(int value) => _list.Add(value);
+        }
+
         public static string Data(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "data", name);
     }
 }

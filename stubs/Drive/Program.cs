@@ -4,8 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -245,44 +243,9 @@ namespace Drive
             return crc;
         }
 
-        /// <summary>Listens on 127.0.0.1:port and serves every connection on threads of its own.</summary>
         public void Start(int port)
         {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Console.WriteLine($"Drive stand-in on 127.0.0.1:{port}, address {Address}");
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    var client = listener.AcceptTcpClient();
-                    new Thread(() => Talk(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        void Talk(TcpClient client)
-        {
-            var stream = client.GetStream();
-            var buf = new List<byte>();
-            var chunk = new byte[256];
-            int n;
-            while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
-            {
-                buf.AddRange(chunk.Take(n));
-                int used;
-                lock (this)
-                    while ((used = Answer(buf, out byte[] answer)) > 0)
-                    {
-                        Console.WriteLine("in:  " + string.Join(" ", buf.Take(used).Select(b => b.ToString("X2"))));
-                        buf.RemoveRange(0, used);
-                        if (answer == null) continue;
-                        Console.WriteLine("out: " + string.Join(" ", answer.Select(b => b.ToString("X2"))));
-                        stream.Write(answer, 0, answer.Length);
-                    }
-                if (buf.Count > 300) buf.RemoveRange(0, buf.Count - 300);
-            }
-            client.Close();
+            StandIns.Loopback.Start(port, $"Drive stand-in, address {Address}", Answer, this);
         }
 
         static void Main(string[] args)

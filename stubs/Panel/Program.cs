@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -216,46 +214,9 @@ namespace Panel
             return s;
         }
 
-        /// <summary>Listens on 127.0.0.1:port and serves every connection on threads of its own.</summary>
         public void Start(int port)
         {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Console.WriteLine($"Panel stand-in on 127.0.0.1:{port}");
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    var client = listener.AcceptTcpClient();
-                    new Thread(() => Talk(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        void Talk(TcpClient client)
-        {
-            var stream = client.GetStream();
-            var buf = new List<byte>();
-            var chunk = new byte[512];
-            int n;
-            try
-            {
-                while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
-                {
-                    buf.AddRange(chunk.Take(n));
-                    int used;
-                    lock (this)
-                        while (buf.Count > 0 && (used = Answer(buf, out byte[] answer)) > 0)
-                        {
-                            buf.RemoveRange(0, used);
-                            if (answer == null) continue;
-                            Console.WriteLine("out: " + string.Join(",", answer));
-                            stream.Write(answer, 0, answer.Length);
-                        }
-                }
-            }
-            catch (IOException) { }
-            client.Close();
+            StandIns.Loopback.Start(port, "Panel stand-in", Answer, this);
         }
 
         static void Main(string[] args)
