@@ -301,6 +301,5 @@ namespace Tests
             Assert.Equal("uint16", Feeder.GetItemAttribute(Item(items, "1-22c"), "type"));
             Assert.Equal("int16", Feeder.GetItemAttribute(Item(items, "3-15"), "type"));
         }
-
     }
 }

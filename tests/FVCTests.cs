@@ -127,6 +127,5 @@ namespace Tests
             Assert.False(fvc.isConnect);
             Assert.Empty(errors);
         }
-
     }
 }
