@@ -37,7 +37,7 @@ namespace ElneVik.Packet
                 var elements = XmlConfig.GetParams(model.number, doc);
                 var setBytes = XmlConfig.GetArrayBySetup(setupNumber, model.byteArray, elements[0]);
                 int size = XmlConfig.TypeToBytes(XmlConfig.GetDataType(elements[0]));
-                for (int i = 0; i < elements.Length && (i + 1) * size <= setBytes.Length; i++)
+                for (int i = 0; i < elements.Length; i++)
                 {
                     var value = XmlConfig.GetAnyValue(elements[i]);
                     if (string.IsNullOrEmpty(value))
