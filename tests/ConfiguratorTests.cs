@@ -214,17 +214,20 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void C6_SetsAreChosenAndActiveSetIsRead()
+        [Theory]
+        [InlineData(Protocol.FC)]
+        [InlineData(Protocol.ModbusRTU)]
+        public void C6_SetsAreChosenAndActiveSetIsRead(Protocol protocol)
         {
             NewBoxes();
             using (var serial = Stands.Serial())
             {
-                var feeder = NewDevice(serial.Tty, Protocol.FC).OpenFeeder();
+                var feeder = NewDevice(serial.Tty, protocol).OpenFeeder();
                 feeder.SetChangeingSetup(SetupN.Setup2);
-                Assert.Equal(2u, serial.Drive.Get(11, 0));
+                feeder.WriteUInt32(3409, 777);
+                Assert.Equal(new uint[] { 300, 777 }, serial.Drive.Table[341].Values[0]);
                 feeder.SetChangeingSetup(1);
-                Assert.Equal(1u, serial.Drive.Get(11, 0));
+                Assert.Equal(1, feeder.ReadUInt16(109));
                 serial.Drive.Put(10, 0, 2);
                 Assert.Equal(2, feeder.GetActiveSetup());
                 feeder.Uninit();

@@ -534,12 +534,12 @@ namespace DataFeeder
         /// </summary>
         public void SetChangeingSetup(int number)
         {
-            WriteInt32(109, number, 0);
+            WriteByte((ushort)109, (byte)number, (byte)0);
         }
 
         public void SetChangeingSetup(SetupN number)
         {
-            WriteInt32(109,(int)number, 0);
+            WriteByte((ushort)109, (byte)number, (byte)0);
         }
 
         /// <summary>
