@@ -98,8 +98,8 @@ namespace FCprotocol
             ReadParameterValue = 1,
             WriteParameterValue_RAM_word = 2,
             WriteParameterValue_RAM_double_word = 3,
-            WriteParameterValue_RAM_And_EEPROM_word = 13,
-            WriteParameterValue_RAM_And_EEPROM_double_word = 14,
+            WriteParameterValue_RAM_And_EEPROM_word = 14,
+            WriteParameterValue_RAM_And_EEPROM_double_word = 13,
             ReadText = 15
         }
         public enum ParameterCommandSlaveToMaster

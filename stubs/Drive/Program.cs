@@ -110,7 +110,10 @@ namespace Drive
                 uint value = (uint)(data[4] << 24 | data[5] << 16 | data[6] << 8 | data[7]);
                 int code;
                 byte[] pwe;
-                if (!Table.ContainsKey(number) || (command == 15) != (Table[number].Size == 0))
+                // a word write (2, 14) takes a 1- or 2-byte parameter, a double word one (3, 13) a 4-byte one
+                bool write = command == 2 || command == 3 || command == 13 || command == 14;
+                if (!Table.ContainsKey(number) || (command == 15) != (Table[number].Size == 0)
+                    || write && (command == 3 || command == 13) != (Table[number].Size == 4))
                 {
                     code = 7;
                     pwe = new byte[4];
@@ -122,7 +125,7 @@ namespace Drive
                 }
                 else
                 {
-                    if (command == 2 || command == 3 || command == 13 || command == 14) Put(number, index, value);
+                    if (write) Put(number, index, value);
                     code = Table[number].Size == 4 ? 2 : 1;
                     pwe = BitConverter.GetBytes(Get(number, index)).Reverse().ToArray();
                 }
