@@ -30,8 +30,8 @@ namespace Tests
             Assert.False(await new Transport("127.0.0.1", Stands.FreePort()).OpenConnection());
         }
 
-        [Fact]
-        public async Task E1_DriveFrameAfterLeadingBytesIsCheckedAtItsOwnOffsets()
+        /// <summary>A peer that reads one request, waits, sends its reply and hangs up a little later.</summary>
+        static (Transport, Task) Peer(byte[] reply, int delay = 0)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -41,19 +41,37 @@ namespace Tests
                 {
                     var s = c.GetStream();
                     s.Read(new byte[16], 0, 16);
-                    // a special message Error in a write packet, behind a stray byte, its checksum not summed
-                    s.Write(new byte[] { 0x00, 0xE9, 7, 0x14, 0xFF, 2, 1, 0x55 }, 0, 8);
+                    Task.Delay(delay).Wait();
+                    s.Write(reply, 0, reply.Length);
                     Task.Delay(300).Wait();
                 }
+                listener.Stop();
             });
-            var transport = new Transport("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            return (new Transport("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port), serve);
+        }
+
+        [Fact]
+        public async Task E1_DriveFrameAfterLeadingBytesIsCheckedAtItsOwnOffsets()
+        {
+            // a special message Error in a write packet, behind a stray byte, its checksum not summed
+            var (transport, serve) = Peer(new byte[] { 0x00, 0xE9, 7, 0x14, 0xFF, 2, 1, 0x55 });
             Assert.True(await transport.OpenConnection());
             var frame = await transport.SendPacketAsync(new Packager(FVCtype.SELVIRO3).createRequestReadStart(), 64, FVCtype.SELVIRO3);
             Assert.Equal(new byte[] { 0xE9, 7, 0x14, 0xFF, 2, 1, 0x55 }, frame);
             Assert.Equal((SpecialMessage.Error, 1), new Parser3().CheckSpecialMessage(frame, AnswerType.WritePacket));
             await transport.CloseConnection();
             await serve;
-            listener.Stop();
+        }
+
+        [Fact]
+        public async Task E1_SettingsFrameThatComesAfterOneReadTimeoutIsStillTaken()
+        {
+            var (transport, serve) = Peer(new byte[] { 0xA8, 0x05, 3, (byte)'2', (byte)'.', (byte)'0' }, 700);
+            Assert.True(await transport.OpenConnection());
+            var answer = await transport.SendATPacketAsync(new byte[] { 0xA8, 0x05, 0x00 });
+            Assert.Equal("2.0", Encoding.ASCII.GetString(answer, 3, answer[2]));
+            await transport.CloseConnection();
+            await serve;
         }
 
         [Fact]
@@ -80,7 +98,7 @@ namespace Tests
             Assert.Equal(1, panel.SavedCount);
             Assert.Equal(WriteResponse.OK, await settings.WritePassword(""));
             Assert.Equal("", panel.Password);
-            await Assert.ThrowsAsync<Exception>(() => settings.WriteNameAp("short"));
+            await Assert.ThrowsAsync<Exception>(() => settings.WriteNameAp(new string('x', 31)));
             await Assert.ThrowsAsync<Exception>(() => settings.WritePassword(new string('x', 31)));
             await transport.CloseConnection();
         }
@@ -104,6 +122,11 @@ namespace Tests
             Assert.Equal(("1-20", "7.50", true), (general.ValueNumber, general.Value, general.IsValueChanging));
             var numberOnly = parser.ParseStandartPacket(Indicator(0x02, 0x50, Line("3-41", 0xFF), Line("")));
             Assert.Equal(("3-41", null), (numberOnly.ValueNumber, numberOnly.Value));
+
+            var negative = parser.ParseStandartPacket(Indicator(0x02, 0x50, Line("3-15 Offset"), Line("-7 Hz")));
+            Assert.Equal(("3-15", "-7"), (negative.ValueNumber, negative.Value));
+            var below = parser.ParseStandartPacket(Indicator(0x04, 0x44, Line("-5.0 Hz"), Line("")));
+            Assert.Equal(("-5.0", ElneVik.ValueType.Hz), (below.Value, below.ValueType));
 
             var message = new byte[] { 0xE9, 7, 0x11, 0, 3, 12, 0 };
             Assert.Equal(State.Message, parser.ParseStandartPacket(message).State);
@@ -189,6 +212,32 @@ namespace Tests
             var select = XmlConfig.GetParamRange("1,2,3");
             Assert.Equal((1.0, 2.0, RangeType.Select), (select.Min, select.Max, select.Type));
             Assert.Equal((0.0, 100.0), (XmlConfig.GetParamRange("0-100").Min, XmlConfig.GetParamRange("0-100").Max));
+        }
+
+        static XElement Param(string type, int count = 1, string mul = null) =>
+            new XElement("item", Enumerable.Range(0, count).Select(i => new XElement("item", new XAttribute("number", "9-01"),
+                new XAttribute("type", type), count > 1 ? new XAttribute("regidx", i) : null, mul == null ? null : new XAttribute("mul", mul)))).Elements().First();
+
+        [Fact]
+        public void E6_XmlConfigKeepsSignsScalesGroupsAndLargeArrays()
+        {
+            Assert.Equal("-5", XmlConfig.ByteArrayConvertToSingleData(Param("int8"), new byte[] { 0xFB }));
+            Assert.Equal(new[] { "-1", "5" }, XmlConfig.ByteArrayConvertToMultipleData(Param("int8", 2), new byte[] { 0xFF, 0x05 }));
+            Assert.Equal(new byte[] { 0xB3, 0x01 }, XmlConfig.SingleDataConvertToByteArray(Param("uint16", 1, "0.01"), "4.35"));
+
+            var array = Param("uint16", 150);
+            var bytes = Enumerable.Range(0, 150).SelectMany(i => BitConverter.GetBytes((ushort)i))
+                .Concat(Enumerable.Range(1000, 150).SelectMany(i => BitConverter.GetBytes((ushort)i))).ToArray();
+            var values = Task.Run(() => XmlConfig.ByteArrayConvertToMultipleData(array, XmlConfig.GetArrayBySetup(Setup.Setup2, bytes, array)));
+            Assert.True(values.Wait(5000));
+            Assert.Equal(Enumerable.Range(1000, 150).Select(i => i.ToString()), values.Result);
+
+            var single = XmlConfig.GetParamRange("5");
+            Assert.Equal((5.0, 5.0, RangeType.Select), (single.Min, single.Max, single.Type));
+
+            var doc = new XDocument(new XElement("root", new XElement("item", new XAttribute("name", "Группа 10."))));
+            Assert.Equal("Группа 1.", XmlConfig.AddGroup("1-05", doc).Attribute("name").Value);
+            Assert.Equal("Группа 10.", XmlConfig.GetGroup("10-01", doc).Attribute("name").Value);
         }
 
         [Fact]

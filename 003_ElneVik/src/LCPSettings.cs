@@ -105,9 +105,7 @@ namespace ElneVik
         }
         public async Task<WriteResponse> WriteNameAp(string name)
         {
-            // Names shorter than 8 characters are also rejected, even though the message only
-            // mentions the 30-character limit.
-            if (string.IsNullOrEmpty(name) || name.Length < 8 || name.Length > 30)
+            if (string.IsNullOrEmpty(name) || name.Length > 30)
             {
                 throw new Exception("Длина имени точки доступа должно быть не более 30 символов");
             }

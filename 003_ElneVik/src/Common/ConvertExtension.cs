@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace ElneVik.Common
@@ -73,13 +74,13 @@ namespace ElneVik.Common
         // Проверка существования группы
         public static bool IsExistGroup(string paramNumber, XDocument doc)
         {
-            // The group key is the text before the first '-'. Matching uses Contains on the group
-            // name, so the key "1" also matches "Группа 10.", and the first group in document
-            // order wins.
+            // The group key is the text before the first '-'. It must stand in the group name as a
+            // whole number, so the key "1" matches "Группа 1." but not "Группа 10."; the first
+            // group in document order wins.
             string currentGroup = paramNumber.Split('-')[0];
             foreach (var accessList in doc.Root.Elements())
             {
-                if (accessList.Attribute("name").Value.Contains(currentGroup))
+                if (Regex.IsMatch(accessList.Attribute("name").Value, $@"(?<!\d){Regex.Escape(currentGroup)}(?!\d)"))
                 {
                     return true;
                 }
@@ -94,9 +95,8 @@ namespace ElneVik.Common
             string currentGroup = paramNumber.Split('-')[0];
             foreach (var accessList in doc.Root.Elements())
             {
-                // The same Contains match as IsExistGroup, so the group returned here can be a
-                // different group whose name merely contains the key.
-                if (accessList.Attribute("name").Value.Contains(currentGroup))
+                // The same whole-number match as IsExistGroup.
+                if (Regex.IsMatch(accessList.Attribute("name").Value, $@"(?<!\d){Regex.Escape(currentGroup)}(?!\d)"))
                 {
                     return accessList;
                 }
@@ -110,7 +110,7 @@ namespace ElneVik.Common
         {
             string currentGroup = paramNumber.Split('-')[0];
             // If a matching group already exists, no new one is added; the call returns the first
-            // matching group, which can be a different one because of the Contains match.
+            // matching group.
             if (!IsExistGroup(paramNumber, doc))
             {
                 var accessList = new XElement("item");
@@ -373,10 +373,10 @@ namespace ElneVik.Common
             else if (strRange.Length == 1)
             {
                 // Only the first two listed values become Min and Max. A single value with no
-                // comma makes valuesStr[1] throw.
+                // comma is both.
                 var valuesStr = strRange[0].Split(',');
                 min = ConvertExtension.ToDouble(valuesStr[0]);
-                max = ConvertExtension.ToDouble(valuesStr[1]);
+                max = ConvertExtension.ToDouble(valuesStr[valuesStr.Length > 1 ? 1 : 0]);
                 type = RangeType.Select;
             }
             // Диапазон отрицательных чисел
@@ -508,7 +508,7 @@ namespace ElneVik.Common
         }
 
         // Определение есть ли второй набор
-        public static bool IsTwoSetups(byte bArrayLength, byte bCount, byte arrayLength)
+        public static bool IsTwoSetups(int bArrayLength, int bCount, int arrayLength)
         {
             bool retVal = false;
             // One set takes bCount * arrayLength bytes. Example: Uint16 with 3 entries gives 6
@@ -538,8 +538,7 @@ namespace ElneVik.Common
             switch (type)
             {
                 case Packet.Paramtype.Uint8:
-                    // Only the first byte is read. Int8 reads the last byte and prints it as an
-                    // unsigned 0..255, so its sign is not kept.
+                    // Only the first byte is read, as Int8 does with its sign.
                     resValue = resultBValue.First().ToString();
                     break;
                 case Packet.Paramtype.Uint16:
@@ -549,7 +548,7 @@ namespace ElneVik.Common
                     resValue = BitConverter.ToUInt32(resultBValue, 0).ToString();
                     break;
                 case Packet.Paramtype.Int8:
-                    resValue = resultBValue.Last().ToString();
+                    resValue = ((sbyte) resultBValue.First()).ToString();
                     break;
                 case Packet.Paramtype.Int16:
                     resValue = BitConverter.ToInt16(resultBValue, 0).ToString();
@@ -559,9 +558,9 @@ namespace ElneVik.Common
                     break;
             }
 
-            // This requires a "mul" attribute and throws without one. The result is formatted with
-            // that mul's precision.
-            var mul = param.Attribute("mul").Value.ToDouble();
+            // Without a "mul" attribute the scale is 1. The result is formatted with that mul's
+            // precision.
+            var mul = GetMul(param).ToDouble();
             return (resValue.ToDouble() * mul).ToString(mul);
         }
 
@@ -573,9 +572,7 @@ namespace ElneVik.Common
             var type = GetDataType(param);
             byte dataSize = TypeToBytes(type);
 
-            // The index is a byte, so input longer than 255 bytes wraps around and loops forever.
-            // A dataSize of 0 also never advances.
-            byte bIdx = 0;
+            int bIdx = 0;
             while (bIdx < resultBValue.Length)
             {
                 string data = "";
@@ -592,7 +589,7 @@ namespace ElneVik.Common
                         data = BitConverter.ToUInt32(resultBValue, bIdx).ToString();
                         break;
                     case Packet.Paramtype.Int8:
-                        data = (resultBValue[bIdx]).ToString();
+                        data = ((sbyte) resultBValue[bIdx]).ToString();
                         break;
                     case Packet.Paramtype.Int16:
                         data = BitConverter.ToInt16(resultBValue, bIdx).ToString();
@@ -600,9 +597,12 @@ namespace ElneVik.Common
                     case Packet.Paramtype.Int32:
                         data = BitConverter.ToInt32(resultBValue, bIdx).ToString();
                         break;
+                    default:
+                        // A type of no known size would never advance the index.
+                        throw new Exception("Неизвестный тип переменной");
                 }
 
-                var mul = param.Attribute("mul").Value.ToDouble();
+                var mul = GetMul(param).ToDouble();
                 var convertData = data.ToDouble() * mul;
                 resValue.Add(convertData.ToString(mul));
 
@@ -617,12 +617,10 @@ namespace ElneVik.Common
         {
             // When the buffer holds a single set it is returned whole; otherwise one half is
             // taken.
-            byte bitSize = TypeToBytes(GetDataType(param));
+            int bitSize = TypeToBytes(GetDataType(param));
             // Если массив
             byte bArrayLenth = GetArrayLength(param);
-            // The (byte) cast wraps buffers of 256 bytes or more, which can make IsTwoSetups
-            // throw.
-            if (!IsTwoSetups((byte)bArray.Length, bitSize, bArrayLenth))
+            if (!IsTwoSetups(bArray.Length, bitSize, bArrayLenth))
                 return bArray;
             byte[] retVal = new byte[bArray.Length / 2];
             if (IsArray(param))
@@ -648,9 +646,9 @@ namespace ElneVik.Common
             double dMul = 1;
             if (mul != null)
                 dMul = mul.Value.ToDouble();
-            // The display value is divided by mul and then truncated, not rounded, by the casts
-            // below. Example: "10.07" with mul 0.01 can give 1006 because of floating error.
-            double uiValue = stringValue.ToDouble() / dMul;
+            // The display value is divided by mul and rounded before the casts below, so "4.35"
+            // with mul 0.01 gives 435 despite floating error.
+            double uiValue = Math.Round(stringValue.ToDouble() / dMul);
 
             var type = GetDataType(param);
             switch (type)

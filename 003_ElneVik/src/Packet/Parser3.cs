@@ -80,11 +80,11 @@ namespace ElneVik.Packet
 			{
 				mainInfo += ((char) bte).ToString();
 			}
-			// Letters, spaces and '%' are stripped to leave the number, and digits, dots and
-			// spaces are stripped to leave the unit, so "50.0 Hz" gives Value "50.0" and unit
-			// "Hz".
+			// Letters, spaces and '%' are stripped to leave the number, and digits, dots, spaces
+			// and the minus sign are stripped to leave the unit, so "-50.0 Hz" gives Value "-50.0"
+			// and unit "Hz".
 			model.Value = new Regex("[a-zA-Z % ]").Replace(mainInfo, "");
-			string type = new Regex("[0-9 . ]").Replace(mainInfo, "");
+			string type = new Regex("[0-9 . -]").Replace(mainInfo, "");
 			// '%' cannot be an enum name, so it maps to "Proc" before Enum.Parse; an unknown unit
 			// is only logged and ValueType keeps its default.
 			type = type.Replace("%", "Proc");
@@ -154,7 +154,8 @@ namespace ElneVik.Packet
 			}
 			else
 			{
-				model.Value = new Regex("[a-zA-Z -]").Replace(value, "");
+				// A hyphen goes too, but not a minus sign before a digit.
+				model.Value = new Regex("[a-zA-Z ]|-(?!\\d)").Replace(value, "");
 			}
 			// Marker 2 on the value line means the item is being edited.
 			model.IsValueChanging = (symbol2 == 2);

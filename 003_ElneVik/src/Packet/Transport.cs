@@ -147,13 +147,21 @@ namespace ElneVik.Packet
                     // Remembers where this round's bytes begin so only the new chunk is logged.
                     var size = readedBytes;
 
-                    await Task.Run(async () =>
+                    try
                     {
-                        // The buffer is never grown; once it is full, Read is asked for zero bytes
-                        // and further rounds add nothing.
-                        readedBytes += readStream.Read(response, readedBytes, (int)response.Length - readedBytes);
-                        await Task.Delay(10);
-                    });
+                        await Task.Run(async () =>
+                        {
+                            // The buffer is never grown; once it is full, Read is asked for zero bytes
+                            // and further rounds add nothing.
+                            readedBytes += readStream.Read(response, readedBytes, (int)response.Length - readedBytes);
+                            await Task.Delay(10);
+                        });
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        // A read timeout only ends this round; the next rounds read again.
+                        _logger.Debug("Read timeout, wait new message");
+                    }
 
                     byte[] fullResponse = new byte[readedBytes - size];
 
