@@ -59,6 +59,8 @@ namespace DataFeeder
         public bool Init(string portname, int baud, Parity parity, int databits, StopBits stopbits, int address, int timeout, int pauseTime, int retries, int pauseAfterRetry, bool bSilent = false)
         {
             this.pauseTime = pauseTime;
+            Retries = retries;
+            WaitToRetry = pauseAfterRetry;
             if (string.IsNullOrEmpty(portname))
             {
                 if (!bSilent) MessageBox.Show("Порт не задан", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -85,6 +87,8 @@ namespace DataFeeder
         public bool Init(string portname, int baud, Parity parity, int databits, StopBits stopbits, int address, int timeout, int pauseTime, int retries, int pauseAfterRetry, Protocol protocol, bool bSilent = false)
         {
             this.pauseTime = pauseTime;
+            Retries = retries;
+            WaitToRetry = pauseAfterRetry;
             if (string.IsNullOrEmpty(portname))
             {
                 if (!bSilent) MessageBox.Show("Порт не задан", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -308,9 +312,9 @@ namespace DataFeeder
                             // Counts only items that completed, so the total can fall short of the
                             // list length.
                             if (progress != null) progress.Report(++currentReported);
-
+                            break;
                         }
-                        catch (Exception e)
+                        catch (Exception e) when (!(e is OperationCanceledException))
                         {
                             if (i == Retries - 1)
                                 exceptions.Add(e);
@@ -487,9 +491,9 @@ namespace DataFeeder
                             Thread.Sleep(pauseTime);
 
                             if (progress != null) progress.Report(++currentReported);
-
+                            break;
                         }
-                        catch (Exception e)
+                        catch (Exception e) when (!(e is OperationCanceledException))
                         {
                             if (i == Retries - 1)
                                 exceptions.Add(e);
