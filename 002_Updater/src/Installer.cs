@@ -27,11 +27,17 @@ namespace Updater
                     // The application is killed before msiexec starts so its files are not held
                     // open during the install.
                     foreach (Process p in ps)
-                        p.Kill();
+                        using (p)
+                        {
+                            p.Kill();
+                            // Kill only asks; the files are free once the application has exited.
+                            p.WaitForExit();
+                        }
                 }
                 process.Start();
                 // Waits at most 30 seconds, then continues even if msiexec is still running.
                 process.WaitForExit(30000);
+                process.Dispose();
             }
             catch (Exception ex)
             {
@@ -43,7 +49,7 @@ namespace Updater
         {
             try
             {
-                System.Diagnostics.Process.Start(Program.ExeFullPath);
+                System.Diagnostics.Process.Start(Program.ExeFullPath)?.Dispose();
             }
             catch (Exception ex)
             {
