@@ -286,22 +286,22 @@ namespace FCprotocol
             try
             {
                 var result = ParseResponse(buffer);
-                var telegramStatusWord =  result.Item2;
+                var paramValue =  result.Item2;
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console.WriteLine("Response");
-                for (int i = 0; i < telegramStatusWord.Length; i++)
+                for (int i = 0; i < paramValue.Length; i++)
                 {
-                    Console.Write(telegramStatusWord[i] + " ");
+                    Console.Write(paramValue[i] + " ");
                 }
                 Console.WriteLine();
                 if (!isText)
                 {
-                    SwapBytes(telegramStatusWord);
+                    SwapBytes(paramValue);
                 }
-                Console.WriteLine(BitConverter.ToUInt16(telegramStatusWord, 2));
-                Console.WriteLine(System.Text.Encoding.ASCII.GetString(telegramStatusWord));
+                Console.WriteLine(BitConverter.ToUInt16(paramValue, 2));
+                Console.WriteLine(System.Text.Encoding.ASCII.GetString(paramValue));
                 Console.WriteLine();
-                return (telegramStatusWord, result.Item3);
+                return (paramValue, result.Item3);
             }
             catch (Exception ex)
             {
