@@ -13,8 +13,8 @@ namespace ElneVik
             int steps = 0;
             steps = Math.Abs((int)destMenu - (int)currMenu);
 
-            int delta = 0;
-            int selviroNumber = 0;
+            int firstDelta = 0;
+            int lastDelta = 0;
 
             // Both numbers must have the form "a-b"; a missing '-' makes index 1 throw.
             string[] findvcNumberArr = destNumber.Split('-');
@@ -36,9 +36,9 @@ namespace ElneVik
 
 
             // Fractional parts are truncated after subtraction, e.g. |2.5 - 4| counts as 1.
-            delta = (int)Math.Abs(firstSelviroValue - firstFindvcValue);
-            selviroNumber = (int)Math.Abs(lastSelviroValue - lastFindvcValue);
-            return steps + delta + selviroNumber;
+            firstDelta = (int)Math.Abs(firstSelviroValue - firstFindvcValue);
+            lastDelta = (int)Math.Abs(lastSelviroValue - lastFindvcValue);
+            return steps + firstDelta + lastDelta;
         }
     }
 }
