@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Sockets.Plugin;
 using System.Threading;
 using ElneVik.Models;
+using ElneVik.PacketStruct;
 using ElneVik.Service;
 
 namespace ElneVik.Packet
@@ -153,7 +154,7 @@ namespace ElneVik.Packet
                         {
                             // The buffer is never grown; once it is full, Read is asked for zero bytes
                             // and further rounds add nothing.
-                            readedBytes += readStream.Read(response, readedBytes, (int)response.Length - readedBytes);
+                            readedBytes += readStream.Read(response, readedBytes, response.Length - readedBytes);
                             await Task.Delay(10);
                         });
                     }
@@ -191,11 +192,11 @@ namespace ElneVik.Packet
         /// </summary>
         public static bool CheckATPacket(ref byte[] response, int readedBytes)
         {
-            byte site = (byte)168;
+            byte startByte = 168;
 
             for (int a = 0; a < readedBytes; a++)
             {
-                if (response[a] == site)
+                if (response[a] == startByte)
                 {
 
                     if (a + 2 < readedBytes)
@@ -260,7 +261,7 @@ namespace ElneVik.Packet
                 {
                     await Task.Run(async () =>
                       {
-                          readedBytes += readStream.Read(response, readedBytes, (int)response.Length - readedBytes);
+                          readedBytes += readStream.Read(response, readedBytes, response.Length - readedBytes);
                           await Task.Delay(10, cancellationToken);
                       }, cancellationToken);
                 }
@@ -290,7 +291,7 @@ namespace ElneVik.Packet
         private static bool CheckPacket(ref byte[] response, FVCtype type, int readedBytes)
         {
 
-            byte packetIndicator = (byte)(type == FVCtype.SELVIRO1 ? 232 : 233);
+            byte packetIndicator = type == FVCtype.SELVIRO1 ? StructSELVIRO1.startByte : StructSELVIRO3.startByte;
 
             for (int a = 0; a < readedBytes; a++)
             {
@@ -321,7 +322,7 @@ namespace ElneVik.Packet
                     byte clcBcc = wholePacketBcc;
 
                     // Type and special-message bytes are read relative to the frame start a.
-                    if (response[a + 2] == 19 || response[a + 2] == 20)
+                    if (response[a + 2] == StructSELVIRO3.ReadData || response[a + 2] == StructSELVIRO3.WriteData)
                     {
                         if (type == FVCtype.SELVIRO1)
                         {
