@@ -207,7 +207,7 @@ namespace ElneVik
         public async Task<WriteResponse> WriteSaveCommand()
         {
             var request = new byte[3];
-            request[0] = 0xA8;
+            request[0] = StartByte;
             request[1] = SaveCommandAddress;
             request[2] = 0x00;
             var result = await SendWithTry(_transport, request);
