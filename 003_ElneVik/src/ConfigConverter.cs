@@ -23,8 +23,6 @@ namespace ElneVik
             var fparams = new List<Param>();
             foreach (var param in fastConfig.Root.Elements().ToArray()[params_index].Elements())
             {
-                var abs = param.BaseUri;
-
                 string number = param.Attribute("number").Value;
 
                 var attr_regid = param.Attributes().FirstOrDefault(x => x.Name == "regidx");
@@ -67,8 +65,6 @@ namespace ElneVik
                 return fparams;
             foreach (var param in fastConfig.Root.Elements().ToArray()[params_index].Elements())
             {
-                var abs = param.BaseUri;
-
                 string number = param.Attribute("number")?.Value;
 
                 var attr_regid = param.Attributes().FirstOrDefault(x => x.Name == "regidx");
@@ -128,8 +124,6 @@ namespace ElneVik
             var xml_params = new List<XElement>();
             foreach (var param in fastConfig.Root.Elements().ToArray()[params_index].Elements())
             {
-                var abs = param.BaseUri;
-
                 string number = param.Attribute("number").Value;
 
                 var attr_regid = param.Attributes().FirstOrDefault(x => x.Name == "regidx");
