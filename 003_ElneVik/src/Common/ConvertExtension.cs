@@ -434,7 +434,7 @@ namespace ElneVik.Common
             if (!string.IsNullOrEmpty(value1) && !string.IsNullOrEmpty(value2))
             {
                 // Values are compared numerically after parsing, so "1.0" and "1,0" are equal.
-                result = value1.ToDouble() != value2.ToDouble() ? true : false;
+                result = value1.ToDouble() != value2.ToDouble();
             }
             return result;
         }
