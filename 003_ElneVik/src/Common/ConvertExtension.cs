@@ -617,21 +617,21 @@ namespace ElneVik.Common
         {
             // When the buffer holds a single set it is returned whole; otherwise one half is
             // taken.
-            int bitSize = TypeToBytes(GetDataType(param));
+            int byteSize = TypeToBytes(GetDataType(param));
             // Если массив
             byte bArrayLenth = GetArrayLength(param);
-            if (!IsTwoSetups(bArray.Length, bitSize, bArrayLenth))
+            if (!IsTwoSetups(bArray.Length, byteSize, bArrayLenth))
                 return bArray;
             byte[] retVal = new byte[bArray.Length / 2];
             if (IsArray(param))
-                bitSize *= bArrayLenth;
+                byteSize *= bArrayLenth;
             switch (setup)
             {
                 case Setup.Setup1:
-                    Array.Copy(bArray, 0, retVal, 0, bitSize);
+                    Array.Copy(bArray, 0, retVal, 0, byteSize);
                     break;
                 default:
-                    Array.Copy(bArray, bitSize, retVal, 0, bitSize);
+                    Array.Copy(bArray, byteSize, retVal, 0, byteSize);
                     break;
             }
 
