@@ -263,7 +263,6 @@ namespace DataFeeder
                             // The register address comes from "dec". If it is missing or not a
                             // ushort, the item fails and is recorded.
                             ushort dec = ushort.Parse(element.GetAttribute("dec"));
-                            string hex = element.GetAttribute("reg");
                             string index = element.GetAttribute("regidx");
 
                             byte regidx;
@@ -465,7 +464,6 @@ namespace DataFeeder
                                 // range. That failure is recorded for the item.
                                 if (mul != 1) val /= mul;
 
-                                string addr = element.GetAttribute("reg");
                                 string index = element.GetAttribute("regidx");
 
                                 token.ThrowIfCancellationRequested();
@@ -481,11 +479,9 @@ namespace DataFeeder
 
                                 
 
-                                byte idx;
-                                byte.TryParse(index, out idx);
                                 // Runs after every numeric item, including unrecognised types, and
                                 // receives the register and index. The wait honours the token.
-                                if (action != null) action.Do(dec, idx).Wait(token);
+                                if (action != null) action.Do(dec, regidx).Wait(token);
                             }
                             
                             Thread.Sleep(pauseTime);
