@@ -12,12 +12,11 @@ namespace Updater
             try
             {
                 // Run installation application
-                var args = installator_fullPath;
                 var dir = Path.GetDirectoryName(installator_fullPath);
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = "msiexec";
                 process.StartInfo.WorkingDirectory = dir;
-                process.StartInfo.Arguments = $"/i \"{args}\" TARGETDIR=\"{current_path}\" /q";
+                process.StartInfo.Arguments = $"/i \"{installator_fullPath}\" TARGETDIR=\"{current_path}\" /q";
                 process.StartInfo.Verb = "runas";
                 // Process names carry no extension, so the file name with ".exe" removed matches
                 // the running application.
