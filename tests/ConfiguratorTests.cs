@@ -71,7 +71,7 @@ namespace Tests
         [Theory]
         [InlineData(Protocol.FC)]
         [InlineData(Protocol.ModbusRTU)]
-        public void C1_C2_OpenAndCloseFeeder(Protocol protocol)
+        public void OpenAndCloseFeeder(Protocol protocol)
         {
             var boxes = NewBoxes();
             using (var serial = Stands.Serial())
@@ -96,7 +96,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C1_C12_EmptyPortNameIsShownThroughDefaultMessageBox()
+        public void EmptyPortNameIsShownThroughDefaultMessageBox()
         {
             Feeder.MessageBox = new DefaultMessageBox();
             var console = Console.Out;
@@ -116,7 +116,7 @@ namespace Tests
         [Theory]
         [InlineData(Protocol.FC)]
         [InlineData(Protocol.ModbusRTU)]
-        public void C3_ReadXmlDataReadsBothSets(Protocol protocol)
+        public void ReadXmlDataReadsBothSets(Protocol protocol)
         {
             var boxes = NewBoxes();
             using (var serial = Stands.Serial())
@@ -155,7 +155,7 @@ namespace Tests
         [Theory]
         [InlineData(Protocol.FC)]
         [InlineData(Protocol.ModbusRTU)]
-        public void C4_WriteXmlDataWritesModifiableItems(Protocol protocol)
+        public void WriteXmlDataWritesModifiableItems(Protocol protocol)
         {
             var boxes = NewBoxes();
             using (var serial = Stands.Serial())
@@ -186,7 +186,7 @@ namespace Tests
         [Theory]
         [InlineData(Protocol.FC)]
         [InlineData(Protocol.ModbusRTU)]
-        public void C5_SingleValuesStatusAndControlWord(Protocol protocol)
+        public void SingleValuesStatusAndControlWord(Protocol protocol)
         {
             NewBoxes();
             using (var serial = Stands.Serial())
@@ -217,7 +217,7 @@ namespace Tests
         [Theory]
         [InlineData(Protocol.FC)]
         [InlineData(Protocol.ModbusRTU)]
-        public void C6_SetsAreChosenAndActiveSetIsRead(Protocol protocol)
+        public void SetsAreChosenAndActiveSetIsRead(Protocol protocol)
         {
             NewBoxes();
             using (var serial = Stands.Serial())
@@ -235,7 +235,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C7_C8_SettingsAndPortsOfTheProject()
+        public void SettingsAndPortsOfTheProject()
         {
             var device = new Device(Stands.Data("project.xml"));
             device.LoadSettings("config.xml");
@@ -254,7 +254,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task C9_CloseViewsDisconnectsAndClosesViews()
+        public async Task CloseViewsDisconnectsAndClosesViews()
         {
             var (_, port) = Stands.Panel();
             var fvc = new FVC();
@@ -268,7 +268,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C10_StepPBFromWorkerThread()
+        public void StepPBFromWorkerThread()
         {
             System.Windows.Forms.Form form = null;
             System.Windows.Forms.ProgressBar bar = null;
@@ -296,7 +296,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C11_ItemAttributesFollowRef()
+        public void ItemAttributesFollowRef()
         {
             var items = Items();
             Feeder.SetItemAttribute(Item(items, "1-22c"), "read", "123");

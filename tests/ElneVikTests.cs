@@ -18,7 +18,7 @@ namespace Tests
     public class ElneVikTests
     {
         [Fact]
-        public async Task E1_TransportOpensExchangesSettingsFrameAndCloses()
+        public async Task TransportOpensExchangesSettingsFrameAndCloses()
         {
             var (_, port) = Stands.Panel();
             var transport = new Transport("127.0.0.1", port);
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task E1_DriveFrameAfterLeadingBytesIsCheckedAtItsOwnOffsets()
+        public async Task DriveFrameAfterLeadingBytesIsCheckedAtItsOwnOffsets()
         {
             // a special message Error in a write packet, behind a stray byte, its checksum not summed
             var (transport, serve) = Peer(new byte[] { 0x00, 0xE9, 7, 0x14, 0xFF, 2, 1, 0x55 });
@@ -64,7 +64,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task E1_SettingsFrameThatComesAfterOneReadTimeoutIsStillTaken()
+        public async Task SettingsFrameThatComesAfterOneReadTimeoutIsStillTaken()
         {
             var (transport, serve) = Peer(new byte[] { 0xA8, 0x05, 3, (byte)'2', (byte)'.', (byte)'0' }, 700);
             Assert.True(await transport.OpenConnection());
@@ -75,7 +75,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task E2_PanelSettingsAreReadAndWritten()
+        public async Task PanelSettingsAreReadAndWritten()
         {
             var (panel, port) = Stands.Panel();
             var transport = new Transport("127.0.0.1", port);
@@ -110,7 +110,7 @@ namespace Tests
             new byte[] { 0xE9, 0, 0x11, state, menu, 0 }.Concat(line1).Concat(line2).Concat(new byte[] { 0 }).ToArray();
 
         [Fact]
-        public void E3_Parser3ReadsStatusGeneralAndMessagePackets()
+        public void Parser3ReadsStatusGeneralAndMessagePackets()
         {
             var parser = new Parser3();
             var status = parser.ParseStandartPacket(Indicator(0x04, 0x46, Line("50.0 Hz"), Line("35")));
@@ -138,7 +138,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E4_WalkerChoosesKeysAndCountsSteps()
+        public void WalkerChoosesKeysAndCountsSteps()
         {
             var walker = new Walker();
             Assert.Equal(Tuple.Create(Command.Menu, false), walker.Walk(Menu.General, Menu.Status));
@@ -157,7 +157,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E5_ConfigConverterMatchesFastMenuToConfig()
+        public void ConfigConverterMatchesFastMenuToConfig()
         {
             var config = XDocument.Load(Stands.Data("config.xml"));
             var fast = XDocument.Load(Stands.Data("fast.xml"));
@@ -175,7 +175,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E6_XmlConfigTurnsBytesOfBothSetsIntoValuesAndBack()
+        public void XmlConfigTurnsBytesOfBothSetsIntoValuesAndBack()
         {
             var doc = XDocument.Load(Stands.Data("config.xml"));
             var power = XmlConfig.GetParam("1-20", doc);
@@ -219,7 +219,7 @@ namespace Tests
                 new XAttribute("type", type), count > 1 ? new XAttribute("regidx", i) : null, mul == null ? null : new XAttribute("mul", mul)))).Elements().First();
 
         [Fact]
-        public void E6_XmlConfigKeepsSignsScalesGroupsAndLargeArrays()
+        public void XmlConfigKeepsSignsScalesGroupsAndLargeArrays()
         {
             Assert.Equal("-5", XmlConfig.ByteArrayConvertToSingleData(Param("int8"), new byte[] { 0xFB }));
             Assert.Equal(new[] { "-1", "5" }, XmlConfig.ByteArrayConvertToMultipleData(Param("int8", 2), new byte[] { 0xFF, 0x05 }));
@@ -241,18 +241,18 @@ namespace Tests
         }
 
         [Fact]
-        public void E8_ProgressAndServiceLocator()
+        public void ProgressAndServiceLocator()
         {
             Assert.Equal(33, new EventReadWrite(ProgressType.Read, 3, 1).getProgress());
             Assert.Equal(100, new EventReadWrite(ProgressType.Write, 0, 5).getProgress());
             Assert.Equal(0, new EventReadWrite(ProgressType.Write, 4, -1).getProgress());
             Assert.IsType<ElneVik.Service.ConsoleLogger>(ServiceLocator.GetService<ElneVik.Service.ILogger>());
-            ServiceLocator.Add(typeof(E8Marker), new E8Marker());
-            Assert.NotNull(ServiceLocator.GetService<E8Marker>());
-            Assert.Throws<ArgumentException>(() => ServiceLocator.Add(typeof(E8Marker), new E8Marker()));
+            ServiceLocator.Add(typeof(Marker), new Marker());
+            Assert.NotNull(ServiceLocator.GetService<Marker>());
+            Assert.Throws<ArgumentException>(() => ServiceLocator.Add(typeof(Marker), new Marker()));
             Assert.Equal("The requested service is not registered", Assert.Throws<Exception>(() => ServiceLocator.GetService<ElneVikTests>()).Message);
         }
 
-        class E8Marker { }
+        class Marker { }
     }
 }

@@ -14,7 +14,7 @@ namespace Tests
             new FCdriver(new TcpSocketSerialImpl(new TcpClient("127.0.0.1", port))) { TimeOut = TimeSpan.FromSeconds(1) };
 
         [Fact]
-        public async Task F1_ReadsParameterWithAndWithoutStatusWord()
+        public async Task ReadsParameterWithAndWithoutStatusWord()
         {
             var (drive, port) = Stands.Drive();
             var fc = Connect(port);
@@ -26,7 +26,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task F2_WritesWordAndDoubleWordThenReadsThemBack()
+        public async Task WritesWordAndDoubleWordThenReadsThemBack()
         {
             var (drive, port) = Stands.Drive();
             var fc = Connect(port);
@@ -39,7 +39,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task F3_CommandReturnsStatusWord()
+        public async Task CommandReturnsStatusWord()
         {
             var (drive, port) = Stands.Drive();
             var status = await Connect(port).WriteCommand(1, 0x047C, 0x2000);
@@ -48,7 +48,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task F4_AddressOutOfRangeAndBrokenOrMissingAnswer()
+        public async Task AddressOutOfRangeAndBrokenOrMissingAnswer()
         {
             var (_, port) = Stands.Drive();
             var fc = Connect(port);

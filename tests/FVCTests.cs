@@ -29,7 +29,7 @@ namespace Tests
         static string Value(XDocument doc, string number) => XmlConfig.GetParamValue(XmlConfig.GetParam(number, doc));
 
         [Fact]
-        public async Task E7a_ConnectAndInitWithTypeFromPanel()
+        public async Task ConnectAndInitWithTypeFromPanel()
         {
             var (fvc, _, errors) = await Started();
             Assert.Equal((FVCtype.SELVIRO3, 35.0, true, true), (fvc.type, fvc.potenciometer, fvc.isConnect, fvc.isInit));
@@ -55,7 +55,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task E7b_UpdateLoopFollowsCommandsUntilStopped()
+        public async Task UpdateLoopFollowsCommandsUntilStopped()
         {
             var (fvc, panel, errors) = await Started();
             int updates = 0;
@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task E7c_ReadParamsFillsBothSets()
+        public async Task ReadParamsFillsBothSets()
         {
             var (fvc, _, errors) = await Started();
             var progress = new List<int>();
@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task E7d_WriteParamsReachesDriveAndRefusalRaisesError()
+        public async Task WriteParamsReachesDriveAndRefusalRaisesError()
         {
             var (fvc, panel, errors) = await Started();
             var sets = await fvc.ReadParams(CancellationToken.None, null);
@@ -113,7 +113,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task E7e_GoToStatusMenuAndDisconnect()
+        public async Task GoToStatusMenuAndDisconnect()
         {
             var (fvc, panel, errors) = await Started();
             await fvc.StopUpdate();

@@ -25,7 +25,7 @@ namespace Tests
         }
 
         [Fact]
-        public void U1_UpdaterStopsInstallsAndRestartsTheApplication()
+        public void UpdaterStopsInstallsAndRestartsTheApplication()
         {
             var dir = Path.Combine(Path.GetTempPath(), "updater-" + Guid.NewGuid().ToString("N"));
             var appDir = Path.Combine(dir, "app");
