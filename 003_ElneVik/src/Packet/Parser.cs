@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml.Linq;
 using ElneVik.Common;
 using ElneVik.Models;
+using ElneVik.PacketStruct;
 
 namespace ElneVik.Packet
 {
@@ -21,15 +22,15 @@ namespace ElneVik.Packet
         {
             switch (response[2])
             {
-                case 0x11:
+                case StructSELVIRO3.StatusPacket:
                     return AnswerType.State;
-                case 0x12:
+                case StructSELVIRO3.ReadStart:
                     if (response[4] == 1) return AnswerType.ReadReady;
                     if (response[4] == 2) return AnswerType.WriteReady;
                     break;
-                case 0x13:
+                case StructSELVIRO3.ReadData:
                     return AnswerType.ReadPacket;
-                case 0x14:
+                case StructSELVIRO3.WriteData:
                     return AnswerType.WritePacket;
             }
             throw new Exception("Неизвестный тип ответа");
