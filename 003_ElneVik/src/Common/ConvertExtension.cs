@@ -78,9 +78,9 @@ namespace ElneVik.Common
             // whole number, so the key "1" matches "Группа 1." but not "Группа 10."; the first
             // group in document order wins.
             string currentGroup = paramNumber.Split('-')[0];
-            foreach (var accessList in doc.Root.Elements())
+            foreach (var group in doc.Root.Elements())
             {
-                if (Regex.IsMatch(accessList.Attribute("name").Value, $@"(?<!\d){Regex.Escape(currentGroup)}(?!\d)"))
+                if (Regex.IsMatch(group.Attribute("name").Value, $@"(?<!\d){Regex.Escape(currentGroup)}(?!\d)"))
                 {
                     return true;
                 }
@@ -93,12 +93,12 @@ namespace ElneVik.Common
         public static XElement GetGroup(string paramNumber, XDocument doc)
         {
             string currentGroup = paramNumber.Split('-')[0];
-            foreach (var accessList in doc.Root.Elements())
+            foreach (var group in doc.Root.Elements())
             {
                 // The same whole-number match as IsExistGroup.
-                if (Regex.IsMatch(accessList.Attribute("name").Value, $@"(?<!\d){Regex.Escape(currentGroup)}(?!\d)"))
+                if (Regex.IsMatch(group.Attribute("name").Value, $@"(?<!\d){Regex.Escape(currentGroup)}(?!\d)"))
                 {
-                    return accessList;
+                    return group;
                 }
             }
 
@@ -113,9 +113,9 @@ namespace ElneVik.Common
             // matching group.
             if (!IsExistGroup(paramNumber, doc))
             {
-                var accessList = new XElement("item");
-                accessList.SetAttributeValue("name", $"Группа {currentGroup}.");
-                doc.Root?.Add(accessList);
+                var group = new XElement("item");
+                group.SetAttributeValue("name", $"Группа {currentGroup}.");
+                doc.Root?.Add(group);
             }
 
             // If doc.Root is null the add is skipped, but GetGroup then dereferences Root and
@@ -129,12 +129,12 @@ namespace ElneVik.Common
             string currentGroup = paramNumber.Split('-')[0];
             if (!IsExistGroup(paramNumber, doc))
             {
-                var accessList = new XElement("item");
-                accessList.SetAttributeValue("name", $"Группа {currentGroup}.");
+                var group = new XElement("item");
+                group.SetAttributeValue("name", $"Группа {currentGroup}.");
                 // A hidden group is only marked when it is newly created; an existing group keeps
                 // whatever hide state it already has.
-                accessList.SetAttributeValue("hide", "1");
-                doc.Root?.Add(accessList);
+                group.SetAttributeValue("hide", "1");
+                doc.Root?.Add(group);
             }
 
             return GetGroup(paramNumber, doc);
@@ -143,9 +143,9 @@ namespace ElneVik.Common
         // Проверка существования параметра
         public static bool IsExistParam(string paramNumber, XDocument doc)
         {
-            foreach (var accessList in doc.Root.Elements())
+            foreach (var group in doc.Root.Elements())
             {
-                foreach (var param in accessList.Elements())
+                foreach (var param in group.Elements())
                 {
                     // Every parameter element here must have a "number" attribute or this throws.
                     // GetParam tolerates a missing attribute.
@@ -161,9 +161,9 @@ namespace ElneVik.Common
         // Получение параметра
         public static XElement GetParam(string paramNumber, XDocument doc)
         {
-            foreach (var accessList in doc.Root.Elements())
+            foreach (var group in doc.Root.Elements())
             {
-                foreach (var param in accessList.Elements())
+                foreach (var param in group.Elements())
                 {
                     string paramNum = param.Attribute("number")?.Value;
                     // The first match in document order is returned. Array parameters share one
@@ -182,9 +182,9 @@ namespace ElneVik.Common
             // Collects every element with this number, which yields all entries of an array
             // parameter in document order.
             List<XElement> retVal = new List<XElement>();
-            foreach (var accessList in doc.Root.Elements())
+            foreach (var group in doc.Root.Elements())
             {
-                foreach (var param in accessList.Elements())
+                foreach (var param in group.Elements())
                 {
                     string paramNum = param.Attribute("number")?.Value;
                     if (paramNumber == paramNum)
@@ -722,9 +722,9 @@ namespace ElneVik.Common
             // The address is parsed as hex and compared in decimal with the "dec" attribute. Every
             // parameter must have "dec", or this throws.
             string strAddress = Int32.Parse(hexAddress, System.Globalization.NumberStyles.HexNumber).ToString();
-            foreach (var accessList in config.Root.Elements())
+            foreach (var group in config.Root.Elements())
             {
-                foreach (var param in accessList.Elements())
+                foreach (var param in group.Elements())
                 {
                     if (param.Attribute("dec").Value == strAddress)
                     {
